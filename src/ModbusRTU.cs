@@ -346,7 +346,10 @@ namespace ReleConfigurator
 					}
 					
 					if (stateOk == 0)
+					{
+					    modbusStatus = "No response";
 					    return false;
+					}
 					    
 				}
 				catch (Exception err)
@@ -440,7 +443,10 @@ namespace ReleConfigurator
 					}
 					
 					if (stateOk == 0)
+					{
+					    modbusStatus = "No response";
 					    return false;
+					}
 				}
 				catch (Exception err)
 				{
@@ -530,7 +536,10 @@ namespace ReleConfigurator
 					}
 					
 					if (stateOk == 0)
+					{
+					    modbusStatus = "No response";
 					    return false;
+					}
 					
 				}
 				catch (Exception err)

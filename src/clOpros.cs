@@ -154,7 +154,7 @@ namespace ReleConfigurator
 							rele.op = OperationRele.CalbrZero;
 						}
 
-						
+						OperationRele _op = rele.op;
 						switch (rele.op)
 						{
 
@@ -374,6 +374,9 @@ namespace ReleConfigurator
 						// error reflects only the last Modbus call of this pass.
 						error = !res;
 
+						if (error)
+							log.write_log_file(_op + ": " + modbusMaster.modbusStatus);
+
 						_error = error;
 					}
 				}
@@ -435,9 +438,12 @@ namespace ReleConfigurator
 				Thread device = new Thread(MeasurementLoop);
 				device.Start();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				_process = false;
+				log.write_log_file("Port " + transport.PortName + ": " + ex.Message);
+				if (ErrorConnect != null)
+					ErrorConnect(this, EventArgs.Empty);
 			}
 		}
 		

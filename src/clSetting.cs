@@ -26,5 +26,31 @@ namespace ReleConfigurator
             ComPortName = "COM1";
             BaudRate = 3;
         }
+
+        /// <summary>
+        /// Reads the port, baud rate code and address from the INI file; a missing or empty key
+        /// keeps the value it has.
+        /// </summary>
+        public void Load(string path)
+        {
+            clINI ini = new clINI(path);
+            int value;
+
+            if (ini.GetPrivateString("Setting", "ComPortName") != "")
+                ComPortName = ini.GetPrivateString("Setting", "ComPortName");
+            if (int.TryParse(ini.GetPrivateString("Setting", "BaudRate"), out value))
+                BaudRate = value;
+            if (int.TryParse(ini.GetPrivateString("Setting", "mbAddrRele"), out value))
+                mbAddrRele = value;
+        }
+
+        public void Save(string path)
+        {
+            clINI ini = new clINI(path);
+
+            ini.WritePrivateString("Setting", "ComPortName", ComPortName);
+            ini.WritePrivateString("Setting", "BaudRate", BaudRate.ToString());
+            ini.WritePrivateString("Setting", "mbAddrRele", mbAddrRele.ToString());
+        }
     }
 }

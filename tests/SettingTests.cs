@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace ReleConfigurator.Tests
+{
+	public class SettingTests
+	{
+		// As MainForm does it: loaded at the start, saved on connect, through clINI and the kernel32 stand-in.
+		[Fact]
+		public void PortBaudRateAndAddressComeBackAfterARestart()
+		{
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+			clSetting setting = new clSetting();
+			setting.Load(path);
+			Assert.Equal("COM1 3 1", setting.ComPortName + " " + setting.BaudRate + " " + setting.mbAddrRele);
+
+			setting.ComPortName = "/tmp/ttyRELE0";
+			setting.BaudRate = 5;
+			setting.mbAddrRele = 9;
+			setting.Save(path);
+			setting.mbAddrRele = 200;
+			setting.Save(path);
+			clSetting loaded = new clSetting();
+			loaded.Load(path);
+			Assert.Equal("/tmp/ttyRELE0 5 200", loaded.ComPortName + " " + loaded.BaudRate + " " + loaded.mbAddrRele);
+			File.Delete(path);
+		}
+
+		[Fact]
+		public void KeysAreReadAndWrittenInTheirOwnSectionOnly()
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllText(path, "[setting]\n BaudRate = 6 \nComPortName=\n[Other]\nmbAddrRele=77\n");
+			clSetting setting = new clSetting();
+			setting.Load(path);
+			Assert.Equal("COM1 6 1", setting.ComPortName + " " + setting.BaudRate + " " + setting.mbAddrRele);
+
+			setting.Save(path);
+			clINI ini = new clINI(path);
+			Assert.Equal("77", ini.GetPrivateString("Other", "mbAddrRele"));
+			Assert.Equal("1", ini.GetPrivateString("Setting", "mbAddrRele"));
+			Assert.Equal("", ini.GetPrivateString("Setting", "Missing"));
+			File.Delete(path);
+		}
+	}
+}
