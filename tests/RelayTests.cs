@@ -161,6 +161,9 @@ namespace ReleConfigurator.Tests
 					Assert.True(WaitFor(() => opros.rele.WriteSettingEnd));
 					Assert.True(relay.Printed("16 addr=1 reg=11 values=261 1000 258 2100 0 0 1 2 3 8"));
 					Assert.True(relay.Printed("16 addr=1 reg=3 values=9 3 20 5 6 1 30 1"));
+					// The window then follows the relay to its new address, where it holds what was written.
+					opros.rele.Address = 9;
+					Assert.True(WaitFor(() => relay.Printed("03 addr=9 reg=6 values=5 6 1 30 1 261 1000 258 2100 0 0")));
 				});
 		}
 

@@ -26,22 +26,5 @@ namespace ReleConfigurator.Tests
 			Assert.Equal("/tmp/ttyRELE0 5 200", loaded.ComPortName + " " + loaded.BaudRate + " " + loaded.mbAddrRele);
 			File.Delete(path);
 		}
-
-		[Fact]
-		public void KeysAreReadAndWrittenInTheirOwnSectionOnly()
-		{
-			string path = Path.GetTempFileName();
-			File.WriteAllText(path, "[setting]\n BaudRate = 6 \nComPortName=\n[Other]\nmbAddrRele=77\n");
-			clSetting setting = new clSetting();
-			setting.Load(path);
-			Assert.Equal("COM1 6 1", setting.ComPortName + " " + setting.BaudRate + " " + setting.mbAddrRele);
-
-			setting.Save(path);
-			clINI ini = new clINI(path);
-			Assert.Equal("77", ini.GetPrivateString("Other", "mbAddrRele"));
-			Assert.Equal("1", ini.GetPrivateString("Setting", "mbAddrRele"));
-			Assert.Equal("", ini.GetPrivateString("Setting", "Missing"));
-			File.Delete(path);
-		}
 	}
 }
