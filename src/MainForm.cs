@@ -126,11 +126,11 @@ namespace ReleConfigurator
 		// Raised on the polling thread between two passes, so the loop's state can be changed here.
 		void OnComplete(object sender, EventArgs e)
 		{
+			if (!opros._process)
+				return;
 			clRele rele = opros.rele;
 			bool moved = rele.WriteSettingEnd;
 
-			if (!opros._process)
-				return;
 			if (moved)
 			{
 				rele.WriteSettingEnd = false;

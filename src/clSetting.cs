@@ -34,10 +34,11 @@ namespace ReleConfigurator
         public void Load(string path)
         {
             clINI ini = new clINI(path);
+            string port = ini.GetPrivateString("Setting", "ComPortName");
             int value;
 
-            if (ini.GetPrivateString("Setting", "ComPortName") != "")
-                ComPortName = ini.GetPrivateString("Setting", "ComPortName");
+            if (port != "")
+                ComPortName = port;
             if (int.TryParse(ini.GetPrivateString("Setting", "BaudRate"), out value))
                 BaudRate = value;
             if (int.TryParse(ini.GetPrivateString("Setting", "mbAddrRele"), out value))

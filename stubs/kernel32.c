@@ -79,7 +79,7 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
 {
 	char buf[LINE], *text, *line, *next, *value;
 	long len = 0;
-	int in = 0, was_in, done = 0;
+	int in = 0, was_in, header, done = 0;
 	FILE *f = fopen(path, "rb");
 
 	if (f)
@@ -106,18 +106,16 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
 		next = strchr(line, '\n');
 		next = next ? next + 1 : line + strlen(line);
 		was_in = in;
-		if (parse(line, next - line, section, key, &in, &value, buf) && was_in && !done)
+		header = parse(line, next - line, section, key, &in, &value, buf);
+		/* The key line replaces the key's old line, or goes before the header that ends its section. */
+		if (!done && (header ? was_in : value != NULL))
 		{
 			fprintf(f, "%s=%s\n", key, str);
 			done = 1;
+			if (!header)
+				continue;
 		}
-		if (value && !done)
-		{
-			fprintf(f, "%s=%s\n", key, str);
-			done = 1;
-		}
-		else
-			fwrite(line, 1, next - line, f);
+		fwrite(line, 1, next - line, f);
 	}
 	if (!done)
 	{
