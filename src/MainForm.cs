@@ -137,7 +137,8 @@ namespace ReleConfigurator
 				rele.Address = (byte)rele.setting.mbAddr;
 				opros.SetBaudRate(BaudRates[rele.setting.BaudRate]);
 			}
-			if (searchStart)
+			// A search waits for the second half of a settings read or write.
+			if (searchStart && rele.op != OperationRele.ReadSetting2 && rele.op != OperationRele.WriteSetting2)
 			{
 				searchStart = false;
 				opros.SearchAddrOk = false;

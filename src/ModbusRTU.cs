@@ -409,10 +409,9 @@ namespace ReleConfigurator
 				//Functions expects the response as an input!
 				byte[] requestMessage = new byte[8];;
 
-				// Function 02 reply: 5 fixed bytes plus the packed data bytes. This length is
-				// right only when CountInput is not a multiple of 8; CountInput 2 gives 6 bytes,
-				// one of them data.
-				byte[] response = new byte[6 + (CountInput/8)];
+				// Function 02 reply: 5 fixed bytes plus one packed data byte per started group of
+				// 8 inputs; CountInput 2 gives 6 bytes, 16 gives 7.
+				byte[] response = new byte[5 + (CountInput + 7) / 8];
 					
 				//Use BuildMessage to format our message
 				BuildMessage(address, (byte)02, start,(ushort)CountInput, ref requestMessage);
@@ -505,7 +504,7 @@ namespace ReleConfigurator
 
 				// Function 01 uses the same reply layout and the same length rule as
 				// ReadInputRegister.
-				byte[] response = new byte[6 + (CountInput/8)];
+				byte[] response = new byte[5 + (CountInput + 7) / 8];
 					
 				//Use BuildMessage to format our message
 				BuildMessage(address, (byte)01, start,(ushort)CountInput, ref requestMessage);

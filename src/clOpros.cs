@@ -106,49 +106,50 @@ namespace ReleConfigurator
 
 						byte _register =0; 
 				
-						// The flags are checked in this order, and each one that is set overrides
-						// op. Only the last one set decides this pass, and the earlier ones are
-						// already cleared.
-						if (rele.SetOut1) 
-						{
-							rele.SetOut1=false; 
-							rele.op = OperationRele.WriteOutput;
-						}
-						
-						if (rele.SetOut2) 
-						{
-							rele.SetOut2=false; 
-							rele.op = OperationRele.WriteOutput1;
-						}
-						
-						if (rele.WriteSetting) 
-						{
-							rele.WriteSetting=false; 
-							rele.op = OperationRele.WriteSetting1;
-						}
-						
-						// During a search, the candidate address replaces rele.Address and a
-						// ReadInput is sent, unless a later flag overrides it. Any valid reply
-						// means the address answered.
+						// During a search, the candidate address replaces rele.Address and only a
+						// ReadInput is sent. Any valid reply means the address answered.
 						if (SearchAddr)
 						{
 							_addr = SearchCurrentAddr;
 							rele.op = OperationRele.ReadInput;
 						}
-
-						if (rele.ResetProtectOut1) 
+						// Otherwise, unless a settings read or the second half of a write is due,
+						// the first flag set, in this order, decides this pass and is cleared; the
+						// others stay set for the next passes.
+						else if (rele.op == OperationRele.ReadSetting1 || rele.op == OperationRele.ReadSetting2 || rele.op == OperationRele.WriteSetting2)
+						{
+						}
+						else if (rele.SetOut1) 
+						{
+							rele.SetOut1=false; 
+							rele.op = OperationRele.WriteOutput;
+						}
+						
+						else if (rele.SetOut2) 
+						{
+							rele.SetOut2=false; 
+							rele.op = OperationRele.WriteOutput1;
+						}
+						
+						else if (rele.WriteSetting) 
+						{
+							rele.WriteSetting=false; 
+							rele.op = OperationRele.WriteSetting1;
+						}
+						
+						else if (rele.ResetProtectOut1) 
 						{
 							rele.ResetProtectOut1=false; 
 							rele.op = OperationRele.ResetProt1;
 						}
-						if (rele.ResetProtectOut2) 
+						else if (rele.ResetProtectOut2) 
 						{
 							rele.ResetProtectOut2=false; 
 							rele.op = OperationRele.ResetProt2;
 						}
 						
 
-						if (rele.CalibrZero) 
+						else if (rele.CalibrZero) 
 						{
 							rele.CalibrZero=false; 
 							rele.op = OperationRele.CalbrZero;
@@ -225,16 +226,12 @@ namespace ReleConfigurator
 								rele.op = OperationRele.ReadInput;
 								break;
 
-							// The low bytes of ProtectOut1 and ProtectOut2 are written back to
-							// registers 11 and 13. res holds only the second result.
+							// The low byte of ProtectOut1 is written back to register 11, as
+							// ResetProt2 writes that of ProtectOut2 to register 13.
 							case OperationRele.ResetProt1:
 								_register =  11;
 								
 								res = modbusMaster.PresetSingleRegister(_addr, _register, Convert.ToUInt16(rele.setting.ProtectOut1&0xFF));
-								
-								_register =  13;
-								
-								res = modbusMaster.PresetSingleRegister(_addr, _register, Convert.ToUInt16(rele.setting.ProtectOut2 & 0xFF));
 								
 								rele.op = OperationRele.ReadInput;
 								break;
@@ -256,7 +253,7 @@ namespace ReleConfigurator
 								break;
 
 							// Settings are read in two passes: registers 1..10 here and 11..20 in
-							// ReadSetting2. The fields are assigned whatever res is.
+							// ReadSetting2. The fields are assigned only when the read succeeds.
 							case OperationRele.ReadSetting1:
 								_register = 1;
                             
@@ -266,19 +263,22 @@ namespace ReleConfigurator
 
 								res = modbusMaster.ReadHoldingRegisters(_addr, _register, count, ref reg_set);
 
-								rele.setting.VerHard = reg_set[0];
-                                // VerDevice is the high byte of VerHard; for example, 0x0203 gives
-                                // 2.
-                                rele.setting.VerDevice = rele.setting.VerHard >> 8;
-                                rele.setting.VerFW = reg_set[1];
-								rele.setting.mbAddr = reg_set[2];
-								rele.setting.BaudRate = reg_set[3];
-								rele.setting.TimeDrebezg = reg_set[4];
-								rele.setting.CountImpIN1 = reg_set[5];
-								rele.setting.CountImpIN2 = reg_set[6];
-								rele.setting.ModeConnect = reg_set[7];
-								rele.setting.TimeNoConnect = Convert.ToUInt16(reg_set[8]);
-								rele.setting.ModeEEPROM = reg_set[9];
+								if (res)
+								{
+									rele.setting.VerHard = reg_set[0];
+                                    // VerDevice is the high byte of VerHard; for example, 0x0203 gives
+                                    // 2.
+                                    rele.setting.VerDevice = rele.setting.VerHard >> 8;
+                                    rele.setting.VerFW = reg_set[1];
+									rele.setting.mbAddr = reg_set[2];
+									rele.setting.BaudRate = reg_set[3];
+									rele.setting.TimeDrebezg = reg_set[4];
+									rele.setting.CountImpIN1 = reg_set[5];
+									rele.setting.CountImpIN2 = reg_set[6];
+									rele.setting.ModeConnect = reg_set[7];
+									rele.setting.TimeNoConnect = Convert.ToUInt16(reg_set[8]);
+									rele.setting.ModeEEPROM = reg_set[9];
+								}
 								
 								rele.op = OperationRele.ReadSetting2;
 								break;

@@ -173,10 +173,28 @@ namespace ReleConfigurator.Tests
 			using (Relay relay = new Relay(Registers))
 				Connected(relay, opros =>
 				{
-					opros.rele.ResetProtectOut2 = true;
-					Assert.True(WaitFor(() => relay.Printed("06 addr=1 reg=13 values=2")));
+					// Registers 11 and 13 are read back live; each reset writes only its own.
+					stSetting s = opros.rele.setting;
 					opros.rele.ResetProtectOut1 = true;
-					Assert.True(WaitFor(() => relay.Printed("06 addr=1 reg=11 values=5")));
+					Assert.True(WaitFor(() => s.iProtectOut1 == 5));
+					Assert.Equal(258, s.iProtectOut2);
+					opros.rele.ResetProtectOut2 = true;
+					Assert.True(WaitFor(() => s.iProtectOut2 == 2));
+				});
+		}
+
+		[Fact]
+		public void RequestsMadeTogetherAreAllSentAndDoNotCutAWriteInTwo()
+		{
+			using (Relay relay = new Relay(Registers))
+				Connected(relay, opros =>
+				{
+					clRele rele = opros.rele;
+					rele.StateOut1 = rele.StateOut2 = 1;
+					rele.SetOut1 = rele.SetOut2 = rele.WriteSetting = rele.ResetProtectOut1 = rele.ResetProtectOut2 = rele.CalibrZero = true;
+					Assert.True(WaitFor(() => relay.Printed("06 addr=1 reg=21")));
+					foreach (string line in new[] { "05 addr=1 reg=0", "05 addr=1 reg=1", "16 addr=1 reg=11", "16 addr=1 reg=3", "06 addr=1 reg=11", "06 addr=1 reg=13" })
+						Assert.True(relay.Printed(line), line);
 				});
 		}
 
@@ -200,7 +218,8 @@ namespace ReleConfigurator.Tests
 			{
 				clOpros opros = Create(relay);
 				int tried = 0;
-				opros.CompleteSearch += delegate { tried++; };
+				// A request made during the search waits for its end.
+				opros.CompleteSearch += delegate { tried++; opros.rele.CalibrZero = true; };
 				opros.SearchCurrentAddr = from;
 				opros.SearchAddr = true;
 				opros.Start();
@@ -209,6 +228,7 @@ namespace ReleConfigurator.Tests
 				Assert.Equal(found, opros.SearchAddrOk);
 				Assert.Equal(last, opros.SearchCurrentAddr);
 				Assert.Equal(last - from + 1, tried);
+				Assert.False(relay.Printed("06"));
 			}
 		}
 
@@ -220,9 +240,12 @@ namespace ReleConfigurator.Tests
 			{
 				clOpros opros = Create(relay, log);
 				opros.rele.Address = 2;
+				opros.rele.setting.mbAddr = 2;
 				opros.Start();
 				Assert.True(WaitFor(() => opros.ErrorCount >= 2));
 				opros.Stop();
+				// A failed settings read keeps the settings held before.
+				Assert.Equal(2, opros.rele.setting.mbAddr);
 			}
 			Assert.Contains("ReadSetting1: No response", File.ReadAllText(log));
 
@@ -234,6 +257,27 @@ namespace ReleConfigurator.Tests
 			Assert.False(closed._process);
 			Assert.Contains("Port /nonexistent/tty:", File.ReadAllText(log));
 			File.Delete(log);
+		}
+
+		[Fact]
+		public void BitReadsTakeOneDataByteForEachStartedEightBits()
+		{
+			using (Relay relay = new Relay("in=513"))
+			using (SerialPort port = new SerialPort(relay.Port))
+			{
+				port.Open();
+				ModbusRTU modbus = new ModbusRTU(port);
+				byte[] bits = new byte[2];
+				Assert.True(modbus.ReadInputRegister(1, 0, 16, ref bits));
+				Assert.Equal(new byte[] { 1, 2 }, bits);
+				Assert.False(modbus.ReadInputRegister(2, 0, 16, ref bits));
+				Assert.Equal("No response", modbus.modbusStatus);
+				Assert.True(modbus.PresetCoilStatus(1, 3, true));
+				Assert.True(modbus.ReadCoilRegister(1, 0, 8, ref bits));
+				Assert.Equal(8, bits[0]);
+				Assert.False(modbus.ReadCoilRegister(2, 0, 8, ref bits));
+				Assert.Equal("No response", modbus.modbusStatus);
+			}
 		}
 
 		[Fact]
