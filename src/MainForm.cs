@@ -38,7 +38,13 @@ namespace ReleConfigurator
 			opros = new clOpros(port, new clLog(Path.Combine(Application.StartupPath, "ReleConfigurator.log")));
 			opros.Complete += OnComplete;
 			opros.CompleteSearch += OnCompleteSearch;
-			opros.ErrorConnect += delegate { lblStatus.Text = "Cannot open port " + port.PortName; };
+			// Raised by Start, or on the polling thread when the port will not open again; polling has then stopped.
+			opros.ErrorConnect += delegate { BeginInvoke((MethodInvoker)delegate
+			{
+				lblStatus.Text = "Cannot open port " + port.PortName;
+				if (setting.Connect)
+					Connect_Click(this, EventArgs.Empty);
+			}); };
 			setting.Load(iniPath);
 
 			Text = "ReleConfigurator";

@@ -48,8 +48,8 @@ namespace ReleConfigurator
 
 		
 		/// <summary>
-		/// Zero is rejected and the port is left as it is. The port is reopened only when the rate
-		/// changes, and it ends up open either way.
+		/// Zero is rejected and the port is left as it is. The port is closed only when the rate
+		/// changes, and CheckPort opens it again.
 		/// </summary>
 		public bool SetBaudRate(int br)
 		{
@@ -60,19 +60,30 @@ namespace ReleConfigurator
 			{
 				transport.Close();
 				transport.BaudRate = br;
-				transport.Open();
 			}
             
-			if (transport.IsOpen == false)
-				transport.Open();
-            
-			return true;
+			return CheckPort();
 		}
 
+		/// <summary>
+		/// Opens the port if it is closed. When it will not open (the adapter unplugged or the port
+		/// busy), polling stops, the failure is logged and ErrorConnect is raised, as in Start.
+		/// </summary>
 		public bool CheckPort()
 		{
-			if (transport.IsOpen == false)
-				transport.Open();
+			try
+			{
+				if (transport.IsOpen == false)
+					transport.Open();
+			}
+			catch (Exception ex)
+			{
+				_process = false;
+				log.write_log_file("Port " + transport.PortName + ": " + ex.Message);
+				if (ErrorConnect != null)
+					ErrorConnect(this, EventArgs.Empty);
+				return false;
+			}
 			
 			return true;
 		}

@@ -249,6 +249,22 @@ namespace ReleConfigurator.Tests
 			}
 			Assert.Contains("ReadSetting1: No response", File.ReadAllText(log));
 
+			// The adapter is unplugged while polling: reopening its port at the written baud rate, as the
+			// window does after a write, stops polling and raises ErrorConnect, and the process goes on.
+			string unplugged = null;
+			using (Relay relay = new Relay(Registers))
+			{
+				clOpros opros = Create(relay, log);
+				opros.Complete += delegate { if (opros.rele.WriteSettingEnd) opros.SetBaudRate(19200); };
+				opros.ErrorConnect += delegate { unplugged = relay.Port; };
+				opros.Start();
+				Assert.True(WaitFor(() => opros.rele.Status == 1));
+				File.Delete(relay.Port);
+				opros.rele.WriteSetting = true;
+				Assert.True(WaitFor(() => unplugged != null && !opros._process));
+			}
+			Assert.Contains("Port " + unplugged + ":", File.ReadAllText(log));
+
 			clOpros closed = new clOpros(new SerialPort("/nonexistent/tty"), new clLog(log));
 			bool raised = false;
 			closed.ErrorConnect += delegate { raised = true; };
