@@ -55,8 +55,6 @@ namespace ReleConfigurator
 		private void GetCRC(byte[] message, ref byte[] CRC)
 		{
 			ushort CRCFull = 0xFFFF;
-			byte CRCHigh = 0xFF;
-			byte CRCLow = 0xFF; 
 			char CRCLSB;
 
 			for (int i = 0; i < (message.Length) - 2; i++)
@@ -73,8 +71,8 @@ namespace ReleConfigurator
 				} 
 			}
             
-			CRC[1] = CRCHigh = (byte)((CRCFull >> 8) & 0xFF); 
-			CRC[0] = CRCLow = (byte)(CRCFull & 0xFF); 
+			CRC[1] = (byte)((CRCFull >> 8) & 0xFF); 
+			CRC[0] = (byte)(CRCFull & 0xFF); 
 		}
         
         /// <summary>
@@ -180,7 +178,7 @@ namespace ReleConfigurator
 				write[4] = (byte)(value >> 8);
 				write[5] = (byte)value;
                 
-				BuildMessage(address, (byte)0x06, register, ref write);
+				BuildMessage(address, 0x06, register, ref write);
 
 				//Send Modbus message to serial port
 				try
@@ -252,7 +250,7 @@ namespace ReleConfigurator
 					write[8+2*i] = (byte)values[i];
 				}
                 
-				BuildMessage(address, (byte)0x10, start, registers, ref write);
+				BuildMessage(address, 0x10, start, registers, ref write);
 
 				//Send Modbus message to serial port
 				try
@@ -307,14 +305,14 @@ namespace ReleConfigurator
 				serial_port.DiscardOutBuffer();
 
 				//Functions expects the response as an input!
-				byte[] requestMessage = new byte[8];;
+				byte[] requestMessage = new byte[8];
 
 				// The reply is address, function and byte count, then two bytes per register, then
 				// the CRC; 10 registers give 25 bytes.
 				byte[] response = new byte[5 + (2 * registers)];
 
 				//Use BuildMessage to format our message
-				BuildMessage(address, (byte)03, start, registers, ref requestMessage);
+				BuildMessage(address, 03, start, registers, ref requestMessage);
 
 				//Send Modbus message to Serial Port
 				try
@@ -326,17 +324,15 @@ namespace ReleConfigurator
 					
 					int stateOk = 0;
 					int maxTimeDelay = 200;
-					int ticketCount = 0;	
+					int startTickCount = Environment.TickCount;
 					int tickDelay = 0;
-					ticketCount = Environment.TickCount;
-					tickDelay = Environment.TickCount - ticketCount;
 					
 					// Waits up to 200 ms more for exactly the expected number of bytes to be
 					// buffered; any other count fails the read. The loop spins for the full 200 ms
 					// even after reading, so a read takes about 500 ms.
 					while (tickDelay < maxTimeDelay)
 					{
-						tickDelay = Environment.TickCount - ticketCount;
+						tickDelay = Environment.TickCount - startTickCount;
 						
 						if (serial_port.BytesToRead == response.Length)
 						{
@@ -407,14 +403,14 @@ namespace ReleConfigurator
 				serial_port.DiscardOutBuffer();
 
 				//Functions expects the response as an input!
-				byte[] requestMessage = new byte[8];;
+				byte[] requestMessage = new byte[8];
 
 				// Function 02 reply: 5 fixed bytes plus one packed data byte per started group of
 				// 8 inputs; CountInput 2 gives 6 bytes, 16 gives 7.
 				byte[] response = new byte[5 + (CountInput + 7) / 8];
 					
 				//Use BuildMessage to format our message
-				BuildMessage(address, (byte)02, start,(ushort)CountInput, ref requestMessage);
+				BuildMessage(address, READ_INPUT_STATUS, start, CountInput, ref requestMessage);
 
 				//Send Modbus message to Serial Port
 				try
@@ -426,13 +422,11 @@ namespace ReleConfigurator
 					
 					int stateOk = 0;
 					int maxTimeDelay = 200;
-					int ticketCount = 0;	
+					int startTickCount = Environment.TickCount;
 					int tickDelay = 0;
-					ticketCount = Environment.TickCount;
-					tickDelay = Environment.TickCount - ticketCount;
 					while (tickDelay < maxTimeDelay)
 					{
-						tickDelay = Environment.TickCount - ticketCount;
+						tickDelay = Environment.TickCount - startTickCount;
 						
 						if (serial_port.BytesToRead == response.Length)
 						{
@@ -500,14 +494,14 @@ namespace ReleConfigurator
 				serial_port.DiscardOutBuffer();
 
 				//Functions expects the response as an input!
-				byte[] requestMessage = new byte[8];;
+				byte[] requestMessage = new byte[8];
 
 				// Function 01 uses the same reply layout and the same length rule as
 				// ReadInputRegister.
 				byte[] response = new byte[5 + (CountInput + 7) / 8];
 					
 				//Use BuildMessage to format our message
-				BuildMessage(address, (byte)01, start,(ushort)CountInput, ref requestMessage);
+				BuildMessage(address, READ_COIL_STATUS, start, CountInput, ref requestMessage);
 
 				//Send Modbus message to Serial Port
 				try
@@ -519,13 +513,11 @@ namespace ReleConfigurator
 					
 					int stateOk = 0;
 					int maxTimeDelay = 200;
-					int ticketCount = 0;	
+					int startTickCount = Environment.TickCount;
 					int tickDelay = 0;
-					ticketCount = Environment.TickCount;
-					tickDelay = Environment.TickCount - ticketCount;
 					while (tickDelay < maxTimeDelay)
 					{
-						tickDelay = Environment.TickCount - ticketCount;
+						tickDelay = Environment.TickCount - startTickCount;
 						
 						if (serial_port.BytesToRead == response.Length)
 						{
@@ -608,7 +600,7 @@ namespace ReleConfigurator
 					write[5] =0;
 				}
 
-				BuildMessage(address, (byte)0x05, register, ref write);
+				BuildMessage(address, 0x05, register, ref write);
 
 				//Send Modbus message to serial port
 				try
