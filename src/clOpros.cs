@@ -93,8 +93,6 @@ namespace ReleConfigurator
 		/// </summary>
 		private void MeasurementLoop()
 		{
-			bool _error = false;
-            
 			ErrorCount = 0;
 
 			// Each pass makes one Modbus exchange, chosen by op. Each case sets the next op, so
@@ -258,7 +256,7 @@ namespace ReleConfigurator
 							case OperationRele.CalbrZero:
 								_register =  21;
 								
-								res = modbusMaster.PresetSingleRegister(_addr, _register, Convert.ToUInt16(1));
+								res = modbusMaster.PresetSingleRegister(_addr, _register, 1);
 								
 								rele.op = OperationRele.ReadInput;
 								break;
@@ -287,7 +285,7 @@ namespace ReleConfigurator
 									rele.setting.CountImpIN1 = reg_set[5];
 									rele.setting.CountImpIN2 = reg_set[6];
 									rele.setting.ModeConnect = reg_set[7];
-									rele.setting.TimeNoConnect = Convert.ToUInt16(reg_set[8]);
+									rele.setting.TimeNoConnect = reg_set[8];
 									rele.setting.ModeEEPROM = reg_set[9];
 								}
 								
@@ -387,8 +385,6 @@ namespace ReleConfigurator
 
 						if (error)
 							log.write_log_file(_op + ": " + modbusMaster.modbusStatus);
-
-						_error = error;
 					}
 				}
 
