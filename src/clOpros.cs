@@ -67,7 +67,7 @@ namespace ReleConfigurator
 
 		/// <summary>
 		/// Opens the port if it is closed. When it will not open (the adapter unplugged or the port
-		/// busy), polling stops, the failure is logged and ErrorConnect is raised, as in Start.
+		/// busy), PortFailed stops polling, as in Start.
 		/// </summary>
 		public bool CheckPort()
 		{
@@ -78,14 +78,22 @@ namespace ReleConfigurator
 			}
 			catch (Exception ex)
 			{
-				_process = false;
-				log.write_log_file("Port " + transport.PortName + ": " + ex.Message);
-				if (ErrorConnect != null)
-					ErrorConnect(this, EventArgs.Empty);
+				PortFailed(ex);
 				return false;
 			}
 			
 			return true;
+		}
+
+		/// <summary>
+		/// The port would not open: polling stops, the failure is logged and ErrorConnect is raised.
+		/// </summary>
+		private void PortFailed(Exception ex)
+		{
+			_process = false;
+			log.write_log_file("Port " + transport.PortName + ": " + ex.Message);
+			if (ErrorConnect != null)
+				ErrorConnect(this, EventArgs.Empty);
 		}
 		
 		/// <summary>
@@ -447,10 +455,7 @@ namespace ReleConfigurator
 			}
 			catch (Exception ex)
 			{
-				_process = false;
-				log.write_log_file("Port " + transport.PortName + ": " + ex.Message);
-				if (ErrorConnect != null)
-					ErrorConnect(this, EventArgs.Empty);
+				PortFailed(ex);
 			}
 		}
 		
